@@ -11,14 +11,15 @@ internal static class EntryPoint
         Console.CancelKeyPress += handler;
         try
         {
+            if (args.Contains("--help")) { Console.WriteLine(CliArguments.Help); return 0; }
             var options = CliArguments.Parse(args);
             Console.WriteLine("Ralvozo Upload CLI");
             Console.WriteLine("Destination: " + options.UploadBase + " project " + options.ProjectId);
-            using var client = new UploadClient(options, interrupted.Token);
+            using var client = new UploadClient(options);
             Console.WriteLine("Authentication: Ralvozo API token");
             // The upload runs to completion first, and its result is then polled until a terminal
             // state or the timeout.
-            var result = await client.WaitForTerminalAsync(await client.UploadAsync(), options.TimeoutSeconds);
+            var result = await client.WaitForTerminalAsync(await client.RunAsync(interrupted.Token), options.TimeoutSeconds, interrupted.Token);
             Console.WriteLine(options.Release ? "Backend tests succeeded; release requested." : "Backend tests succeeded.");
             Console.WriteLine("Package " + result.UploadId + " is ready" + (options.Release ? " on project default branch." : "."));
             return 0;

@@ -17,7 +17,10 @@ internal sealed class CliException : Exception
 /// Paths and URLs are already normalized by Parse: FilePath is absolute, both bases end in '/', and
 /// ResumeUploadId is in "D" form.
 /// </summary>
-internal sealed record CliOptions(string Token, string ProjectId, string FilePath, Uri ManagerBase, Uri UploadBase, string? ResumeUploadId, int ChunkMiB, int TimeoutSeconds, int RetryTimeoutSeconds, bool Release);
+internal sealed record CliOptions(string Token, string ProjectId, string FilePath, Uri ManagerBase, Uri UploadBase, string? ResumeUploadId, int ChunkMiB, int TimeoutSeconds, int RetryTimeoutSeconds, bool Release)
+{
+    internal int ChunkSize => ChunkMiB * PackageValidation.MiB;
+}
 
 internal static class CliArguments
 {

@@ -224,7 +224,7 @@ internal sealed class UploadClient : IDisposable
     {
         if (res.IsSuccessStatusCode) return;
         var code = (int)res.StatusCode;
-        if (code is >= 300 and < 400) throw new CliException($"{action}: HTTP {code} redirect refused", StatusCode: code);
+        if (code is >= 300 and < 400) throw new CliException($"{action}: HTTP {code} redirect refused", httpStatus: code);
         string detail = "";
         try
         {
@@ -281,7 +281,7 @@ internal sealed class UploadClient : IDisposable
                 return ParseSession(await ManagerJsonAsync(HttpMethod.Post, "v1/tus/session",
                     new { projectId = _options.ProjectId, id, filename, size }, ct), id);
             }
-            catch (CliException ex) when (ex.StatusCode == 409)
+            catch (CliException ex) when (ex.HttpStatus == 409)
             {
                 _print("Creation acknowledgement uncertain; reconciling existing upload");
                 var existing = await GetUploadAsync(id, ct);
@@ -519,6 +519,28 @@ internal sealed class UploadClient : IDisposable
     }
 
     /// <summary>
+    /// Polls until the backend tests pass (tested or test-bypassed) or a release is under way, with
+    /// the deadline extended by each outage as in WaitForStorageAsync.
+    /// </summary>
+    internal async Task<UploadResult> WaitForTerminalAsync(string id, int timeoutSeconds, CancellationToken ct)
+    {
+        var until = DateTimeOffset.UtcNow.AddSeconds(timeoutSeconds);
+        string previous = "";
+        while (DateTimeOffset.UtcNow < until)
+        {
+            var record = await RetryTransientAsync(() => GetUploadAsync(id, ct), "poll backend status", ct,
+                recovered: downtime => until += downtime);
+            string status = Prop(record, "Status").ToLowerInvariant();
+            if (FailedStatuses.Contains(status))
+                throw new CliException($"Backend reported failed status: {status}{BackendReason(record)}");
+            if (status is "tested" or "test-bypassed" or "releasing" or "released") return new UploadResult(id);
+            if (status != previous) { _print("Backend: " + status); previous = status; }
+            await Task.Delay(TimeSpan.FromSeconds(2), ct);
+        }
+        throw new CliException("Backend tests did not finish before the timeout; inspect upload " + id + ".");
+    }
+
+    /// <summary>
     /// Only tested or test-bypassed trigger the release PATCH; released and releasing count as
     /// done. A transient PATCH failure may still have taken effect, so the status is reread before
     /// trying again. Other states are polled every 5 seconds.
@@ -601,4 +623,5 @@ internal sealed class UploadClient : IDisposable
     private static TimeSpan Backoff(int attempt) => TimeSpan.FromSeconds(Math.Min(30, Math.Pow(2, Math.Min(attempt - 1, 5))));
 
     private sealed record TusSession(string UploadId, string Token, long ExpiresAt);
+    internal sealed record UploadResult(string UploadId);
 }
