@@ -91,4 +91,20 @@ public class CliTests
             Assert.DoesNotContain("Upload ID", output);
         }
     }
+
+    [Fact]
+    public async Task OutageIsRetriedUntilRetryTimeout()
+    {
+        var closed = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+        closed.Start();
+        var url = $"https://127.0.0.1:{((System.Net.IPEndPoint)closed.LocalEndpoint).Port}/";
+        closed.Stop();
+        var zip = WriteZip(Directory.CreateTempSubdirectory().FullName, "Game.zip", ("Game/Content.pak", new byte[100]));
+        var (code, output, error) = await RunAsync("--project-id", Project, "--file", zip, "--token", Token,
+            "--manager-url", url, "--upload-url", url, "--retry-timeout", "10");
+        Assert.Equal(1, code);
+        Assert.Contains("Destination: " + url, output);
+        Assert.Contains("create tus session: transient failure, retrying in 1s", output);
+        Assert.Contains("create tus session: unavailable for 10s", error);
+    }
 }

@@ -135,6 +135,51 @@ public class UploadTests
         }
     }
 
+    [Fact]
+    public async Task OnlyTransientHttpFailuresAreRetried()
+    {
+        var args = await ArgsAsync(Package());
+        foreach (var status in new[] { HttpStatusCode.ServiceUnavailable, HttpStatusCode.Found })
+        {
+            int failures = 0;
+            var failFirstCall = new Intercept((request, send) =>
+                failures++ == 0 ? Task.FromResult(new HttpResponseMessage(status)) : send());
+            var lines = new List<string>();
+            using var client = new UploadClient(CliArguments.Parse(args), lines.Add, failFirstCall);
+            if (status == HttpStatusCode.Found)
+            {
+                var error = await Assert.ThrowsAsync<CliException>(() => client.RunAsync(CancellationToken.None));
+                Assert.Contains("HTTP 302 redirect refused", error.Message);
+                Assert.Equal(1, failures);
+            }
+            else
+            {
+                await client.RunAsync(CancellationToken.None);
+                Assert.Contains("create tus session: connection restored", lines);
+            }
+        }
+    }
+
+    [Fact]
+    public async Task PatchOffsetMismatchStopsTransfer()
+    {
+        var args = await ArgsAsync(Package());
+        foreach (var (conflict, message) in new[] { (true, "Tus offset mismatch"), (false, "Tus PATCH returned unexpected offset") })
+        {
+            var wrongOffset = new Intercept(async (request, send) =>
+            {
+                if (request.Method != HttpMethod.Patch) return await send();
+                if (conflict) return new HttpResponseMessage(HttpStatusCode.Conflict);
+                var response = await send();
+                response.Headers.Remove("Upload-Offset");
+                response.Headers.Add("Upload-Offset", "1");
+                return response;
+            });
+            using var client = new UploadClient(CliArguments.Parse(args), _ => { }, uploadHandler: wrongOffset);
+            Assert.Contains(message, (await Assert.ThrowsAsync<CliException>(() => client.RunAsync(CancellationToken.None))).Message);
+        }
+    }
+
     private sealed class Intercept(Func<HttpRequestMessage, Func<Task<HttpResponseMessage>>, Task<HttpResponseMessage>> handle)
         : DelegatingHandler(new HttpClientHandler())
     {
