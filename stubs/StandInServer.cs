@@ -52,7 +52,7 @@ public static class StandInServer
             upload.Token = NewToken();
             return Results.Ok(upload.Session());
         });
-        app.MapPost("/v1/tus/session/{id}/resumed", (string id, ResumedRequest request) =>
+        app.MapPost("/v1/tus/session/{id}/resumed", (string id) =>
             uploads.ContainsKey(id) ? Results.NoContent() : Results.NotFound());
         app.MapPatch("/v1/release/{id}", (string id) =>
         {
@@ -116,7 +116,6 @@ public static class StandInServer
     private static string NewToken() => Convert.ToHexString(RandomNumberGenerator.GetBytes(24));
 
     private sealed record SessionRequest(string projectId, string id, string filename, long size);
-    private sealed record ResumedRequest(string attemptId, long offset);
 
     private sealed class Upload(string projectId, string id, string filename, long size)
     {
