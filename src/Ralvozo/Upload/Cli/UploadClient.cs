@@ -432,6 +432,7 @@ internal sealed class UploadClient : IDisposable
             throw new CliException("Package changed while opening; restart upload with stable content");
         input.Position = offset;
         _transferStartOffset = offset;
+        _speedTimer.Restart();
         ReportProgress(offset, size, force: true);
         while (offset < size)
         {
