@@ -68,10 +68,10 @@ WARNING: CLI tokens may be visible to other users in OS process listings and she
         // contacting the service.
         var file=Required(values,"--file"); PackageValidation.Validate(file);
         var env=values.GetValueOrDefault("--env","ragnarok"); if(env is not ("ragnarok"or"stormblast"or"naglfar")) throw new CliException("--env must be ragnarok, stormblast or naglfar (Area51 has not been migrated to tus)");
-        var chunk=PositiveInt(values,"--chunk-mib",16); if(chunk is < 1 or > 16) throw new CliException("--chunk-mib must be between 1 and 16");
+        var chunk=IntOption(values,"--chunk-mib",16); if(chunk is < 1 or > 16) throw new CliException("--chunk-mib must be between 1 and 16");
         // Any other value fails, including zero.
-        if(values.ContainsKey("--concurrency") && PositiveInt(values,"--concurrency",1)!=1) throw new CliException("Tus is sequential; omit --concurrency or use --concurrency 1");
-        var timeout=PositiveInt(values,"--timeout",1800); if(timeout<10) throw new CliException("--timeout must be at least 10 seconds"); var retry=PositiveInt(values,"--retry-timeout",1800); if(retry<10) throw new CliException("--retry-timeout must be at least 10 seconds");
+        if(values.ContainsKey("--concurrency") && IntOption(values,"--concurrency",1)!=1) throw new CliException("Tus is sequential; omit --concurrency or use --concurrency 1");
+        var timeout=IntOption(values,"--timeout",1800); if(timeout<10) throw new CliException("--timeout must be at least 10 seconds"); var retry=IntOption(values,"--retry-timeout",1800); if(retry<10) throw new CliException("--retry-timeout must be at least 10 seconds");
         // Normalizes any accepted GUID spelling, such as braces or upper case, to lower-case
         // hyphenated form.
         var resume=values.GetValueOrDefault("--resume-upload-id"); if(resume!=null){ if(!Guid.TryParse(resume,out var resumeGuid)) throw new CliException("--resume-upload-id must be a valid UUID"); resume=resumeGuid.ToString("D"); }
@@ -97,7 +97,7 @@ WARNING: CLI tokens may be visible to other users in OS process listings and she
     /// <summary>
     /// Accepts any int, including zero and negatives; each caller checks its own range.
     /// </summary>
-    private static int PositiveInt(Dictionary<string,string> values,string key,int fallback)=>values.TryGetValue(key,out var v)? (int.TryParse(v,out var n)?n:throw new CliException(key+" must be a number")) : fallback;
+    private static int IntOption(Dictionary<string,string> values,string key,int fallback)=>values.TryGetValue(key,out var v)? (int.TryParse(v,out var n)?n:throw new CliException(key+" must be a number")) : fallback;
     private static Uri SecureUrl(string address) { if(!Uri.TryCreate(address,UriKind.Absolute,out var u) || u.Scheme!=Uri.UriSchemeHttps || u.Host.Length==0 || u.UserInfo.Length>0 || u.Query.Length>0 || u.Fragment.Length>0) throw new CliException("Service URLs must be HTTPS URLs without credentials, query or fragment"); return new(u.AbsoluteUri.TrimEnd('/')+"/"); }
 }
 
