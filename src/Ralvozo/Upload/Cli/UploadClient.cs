@@ -316,8 +316,7 @@ internal sealed class UploadClient : IDisposable
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             // The PATCH budget must cover one complete chunk at 1 Mbit/s plus headroom. A
             // shorter budget cancels a merely slow connection and turns it into a retry storm.
-            timeout.CancelAfter(TimeSpan.FromSeconds(method == HttpMethod.Patch ?
-                180 : 30));
+            timeout.CancelAfter(TimeSpan.FromSeconds(method == HttpMethod.Patch ? 180 : 30));
             try
             {
                 using var request = new HttpRequestMessage(method, uri);
